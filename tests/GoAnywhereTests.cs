@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
-using AnyWhere;
 using Fiddler;
 using Microsoft.Win32;
 using Xunit;

@@ -32,7 +32,7 @@ namespace Fiddler
 			oExtensions.ForEach(oExtension => oExtension.OnBeforeUnload());
 		}
 
-		/// Each line of standard input is a request, "METHOD URL"; what the client would get is printed.
+		// Each line of standard input is a request, "METHOD URL"; what the client would get is printed.
 		static void ReadRequests()
 		{
 			string sLine;
