@@ -171,7 +171,9 @@ namespace AnyWhere
 				return true;
 			}
 
-			bEnabled = true;
+			// The override stays off until the numbers are read, so a location that fails to
+			// parse does not fake 0,0.
+			bEnabled = false;
 			// Resets every field so values from an earlier location do not carry over when fewer
 			// fields are given.
 			_sLongitude = "0"; _sLatitude = "0"; _sAltitude = "0"; _sPrecision = "0";
@@ -193,7 +195,9 @@ namespace AnyWhere
 				return true;
 			}
 
-			// With only one number or none, the method returns false.
+			// With only one number or none, the override is left off, the cached position is
+			// cleared as on disable, and the method returns false.
+			ClearIEGeoLocCache();
 			return false;
 		}
 
@@ -208,6 +212,7 @@ namespace AnyWhere
 				{
 					oKey.DeleteSubKeyTree("CacheRoot");
 				}
+				oKey.Close();
 			}
 			catch (Exception eX)
 			{

@@ -189,7 +189,8 @@ namespace AnyWhere
 			string sLocation = Fiddler.Utilities.TrimAfter(strLocation, ":");
 			lblStatus.Text = "Location set to: " + sLocation;
 			// The full text, label included, is passed on, and the owner strips the label itself.
-			_myOwner.SetOverrideLocation(strLocation);
+			// A location that fails to parse leaves the override off, and the status says so.
+			if (!_myOwner.SetOverrideLocation(strLocation)) lblStatus.Text = "Overrides disabled";
 		}
 
 		private void cbxLocations_KeyDown(object sender, KeyEventArgs e)

@@ -112,7 +112,7 @@ namespace AnyWhere.Tests
 		}
 
 		[Fact]
-		public void DisableAndEmptyTravelPassRequestsUntouched()
+		public void DisableEmptyAndUnreadableTravelPassRequestsUntouched()
 		{
 			Form oForm = Travel(sParis);
 			((Button)Find(oForm, "btnDisable")).PerformClick();
@@ -123,6 +123,9 @@ namespace AnyWhere.Tests
 			Travel(sParis);
 			Travel("");
 			Assert.Null(Request("GET", sXmlUrl).oResponse);
+			Travel(sParis);
+			Assert.Equal("Overrides disabled", Find(Travel("Oops: 10"), "lblStatus").Text);
+			Assert.Null(Request("GET", sJsonUrl).oResponse);
 		}
 
 		[Fact]
