@@ -16,8 +16,8 @@ namespace AnyWhere
 		frmSelectLocation oFrmLocation;
 
 		internal bool bEnabled = false;
-		private string _sLongitude;
 		private string _sLatitude;
+		private string _sLongitude;
 		private string _sAltitude;
 		private string _sPrecision;
 
@@ -52,7 +52,7 @@ namespace AnyWhere
 				// Doubled braces are literal braces for String.Format. Only {0} to {2} are
 				// placeholders.
 				const string oFormattedLocJSON = "{{\"location\":{{\"latitude\":{0},\"longitude\":{1},\"accuracy\":{2}}},\"access_token\":\"ACCESS_TOKEN_PLACEHOLDER\"}}";
-				string sJSON = String.Format(oFormattedLocJSON, _sLongitude, _sLatitude, _sPrecision);
+				string sJSON = String.Format(oFormattedLocJSON, _sLatitude, _sLongitude, _sPrecision);
 				// The reply is built here and the real service is never contacted.
 				oSession.utilCreateResponseAndBypassServer();
 				oSession.utilSetResponseBody(sJSON);
@@ -69,7 +69,7 @@ namespace AnyWhere
 				oSession.utilCreateResponseAndBypassServer();
 				// {3} carries the altitude, which only this XML format reports.
 				const string oFormattedLocXML = "<?xml version=\"1.0\" encoding=\"utf-8\"?><GetLocationUsingFingerprintResponse xmlns=\"http://inference.location.live.com\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><GetLocationUsingFingerprintResult><ResponseStatus>Success</ResponseStatus><LocationResult><ResolverStatus Status=\"Success\" Source=\"IP\"/><ResolvedPosition Latitude=\"{0}\" Longitude=\"{1}\" Altitude=\"{3}\"/><RadialUncertainty>{2}</RadialUncertainty><TileResult/><TrackingId>a12c1545-a831-4630-829a-d12fb585578f</TrackingId></LocationResult><ExtendedV21Result CrowdSourcingLevel=\"Medium\" ServerUtcTime=\"2011-04-08T16:30:13.8141943Z\"/></GetLocationUsingFingerprintResult></GetLocationUsingFingerprintResponse>";
-				string sXml = String.Format(oFormattedLocXML, _sLongitude, _sLatitude, _sPrecision, _sAltitude);
+				string sXml = String.Format(oFormattedLocXML, _sLatitude, _sLongitude, _sPrecision, _sAltitude);
 				oSession.utilSetResponseBody(sXml);
 				oSession.oResponse.headers["Content-Type"] = "application/xml; charset=utf-8";
 				oSession["ui-backcolor"] = "#99FFCC";
@@ -176,7 +176,7 @@ namespace AnyWhere
 			bEnabled = false;
 			// Resets every field so values from an earlier location do not carry over when fewer
 			// fields are given.
-			_sLongitude = "0"; _sLatitude = "0"; _sAltitude = "0"; _sPrecision = "0";
+			_sLatitude = "0"; _sLongitude = "0"; _sAltitude = "0"; _sPrecision = "0";
 
 			sLocation = Utilities.TrimBefore(sLocation, ":");
 
@@ -186,7 +186,7 @@ namespace AnyWhere
 
 			if (oPieces.Length > 1)
 			{
-				_sLongitude = oPieces[0]; _sLatitude = oPieces[1];
+				_sLatitude = oPieces[0]; _sLongitude = oPieces[1];
 				if (oPieces.Length > 2) _sPrecision = oPieces[2];
 				if (oPieces.Length > 3) _sAltitude = oPieces[3];
 				ClearIEGeoLocCache();
