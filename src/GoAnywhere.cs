@@ -51,8 +51,8 @@ namespace AnyWhere
 			{
 				// Doubled braces are literal braces for String.Format. Only {0} to {2} are
 				// placeholders.
-				const string oFormattedLocJSON = "{{\"location\":{{\"latitude\":{0},\"longitude\":{1},\"accuracy\":{2}}},\"access_token\":\"ACCESS_TOKEN_PLACEHOLDER\"}}";
-				string sJSON = String.Format(oFormattedLocJSON, _sLatitude, _sLongitude, _sPrecision);
+				const string sFormattedLocJSON = "{{\"location\":{{\"latitude\":{0},\"longitude\":{1},\"accuracy\":{2}}},\"access_token\":\"ACCESS_TOKEN_PLACEHOLDER\"}}";
+				string sJSON = String.Format(sFormattedLocJSON, _sLatitude, _sLongitude, _sPrecision);
 				// The reply is built here and the real service is never contacted.
 				oSession.utilCreateResponseAndBypassServer();
 				oSession.utilSetResponseBody(sJSON);
@@ -68,8 +68,8 @@ namespace AnyWhere
 			{
 				oSession.utilCreateResponseAndBypassServer();
 				// {3} carries the altitude, which only this XML format reports.
-				const string oFormattedLocXML = "<?xml version=\"1.0\" encoding=\"utf-8\"?><GetLocationUsingFingerprintResponse xmlns=\"http://inference.location.live.com\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><GetLocationUsingFingerprintResult><ResponseStatus>Success</ResponseStatus><LocationResult><ResolverStatus Status=\"Success\" Source=\"IP\"/><ResolvedPosition Latitude=\"{0}\" Longitude=\"{1}\" Altitude=\"{3}\"/><RadialUncertainty>{2}</RadialUncertainty><TileResult/><TrackingId>a12c1545-a831-4630-829a-d12fb585578f</TrackingId></LocationResult><ExtendedV21Result CrowdSourcingLevel=\"Medium\" ServerUtcTime=\"2011-04-08T16:30:13.8141943Z\"/></GetLocationUsingFingerprintResult></GetLocationUsingFingerprintResponse>";
-				string sXml = String.Format(oFormattedLocXML, _sLatitude, _sLongitude, _sPrecision, _sAltitude);
+				const string sFormattedLocXML = "<?xml version=\"1.0\" encoding=\"utf-8\"?><GetLocationUsingFingerprintResponse xmlns=\"http://inference.location.live.com\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"><GetLocationUsingFingerprintResult><ResponseStatus>Success</ResponseStatus><LocationResult><ResolverStatus Status=\"Success\" Source=\"IP\"/><ResolvedPosition Latitude=\"{0}\" Longitude=\"{1}\" Altitude=\"{3}\"/><RadialUncertainty>{2}</RadialUncertainty><TileResult/><TrackingId>a12c1545-a831-4630-829a-d12fb585578f</TrackingId></LocationResult><ExtendedV21Result CrowdSourcingLevel=\"Medium\" ServerUtcTime=\"2011-04-08T16:30:13.8141943Z\"/></GetLocationUsingFingerprintResult></GetLocationUsingFingerprintResponse>";
+				string sXml = String.Format(sFormattedLocXML, _sLatitude, _sLongitude, _sPrecision, _sAltitude);
 				oSession.utilSetResponseBody(sXml);
 				oSession.oResponse.headers["Content-Type"] = "application/xml; charset=utf-8";
 				oSession["ui-backcolor"] = "#99FFCC";
